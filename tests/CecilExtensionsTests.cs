@@ -40,7 +40,7 @@ namespace Tests
 		[Fact]
 		public void GetGenericFieldReferenceTargetsTheGenericDeclaringType()
 		{
-			var sides = Type<Square>().BaseType.Resolve().Fields.Single();
+			var sides = Type<Polygon>().Fields.Single();
 			Assert.Same(sides, sides.GetGenericFieldReference());
 
 			var next = Box.Fields.First(f => f.Name == "Next");
