@@ -175,6 +175,8 @@ namespace Weavers
                         if (arg.FullName == field.DeclaringType.GenericParameters[ii].FullName)
                             arg = onTypeGIT.GenericArguments[ii];
                     }
+                    if (arg is GenericInstanceType) // nested, such as Item<T>
+                        arg = MapGenericArgument(arg, field.DeclaringType, onTypeGIT);
                 }
 
 				genericArgs[i] = arg;
@@ -183,6 +185,23 @@ namespace Weavers
 			var genericInst = module.ImportReference(type.MakeGenericInstanceType(genericArgs), onType);
 			var newField = new FieldReference(field.Name, genericInst, onType);
 			return module.ImportReference(newField, onType);
+		}
+
+		/// <summary> Maps the declaring type's parameters at any depth, e.g. Item&lt;T> on Test&lt;int> becomes Item&lt;int>. </summary>
+		private static TypeReference MapGenericArgument(TypeReference arg, TypeDefinition declaringType, GenericInstanceType onType)
+		{
+			if (arg is GenericInstanceType argGIT)
+			{
+				var mapped = new GenericInstanceType(argGIT.ElementType);
+				foreach (var nested in argGIT.GenericArguments)
+					mapped.GenericArguments.Add(MapGenericArgument(nested, declaringType, onType));
+				return mapped;
+			}
+
+			for (int i = 0; i < declaringType.GenericParameters.Count; i++)
+				if (arg.FullName == declaringType.GenericParameters[i].FullName)
+					return onType.GenericArguments[i];
+			return arg;
 		}
 
 		public static MethodReference GetConstructor(TypeReference type, ModuleDefinition module, out bool isMethodCall)
@@ -195,7 +214,7 @@ namespace Weavers
 				if (type.IsGenericParameter)
 				{
 					var activator = module.ImportReference(typeof(System.Activator)).Resolve();
-					var method = activator.Methods.First(m => m.Name == "CreateInstance" && m.HasGenericParameters && !m.HasParameters);
+					var method = module.ImportReference(activator.Methods.First(m => m.Name == "CreateInstance" && m.HasGenericParameters && !m.HasParameters));
 					var createInstance = method.MakeGeneric(type);
 					isMethodCall = true;
 					return createInstance;

@@ -111,7 +111,7 @@ namespace Weavers
                                         
                 // Uses the first constructor found, whatever its parameters. If it has parameters,
                 // it is called as (this, id) further below.
-                var constructorMethod = ModuleDefinition.ImportReference(field.FieldType.Resolve().GetConstructors().FirstOrDefault());     
+                MethodReference constructorMethod = field.FieldType.Resolve().GetConstructors().FirstOrDefault();     
                 
                 if(constructorMethod == null)
                 {
@@ -120,7 +120,7 @@ namespace Weavers
 
                 // Rebinds the constructor to the field's closed generic type, so that, for
                 // example, ValueOutput<int> is constructed rather than the open definition.
-                constructorMethod = constructorMethod.MakeHostInstanceGeneric(field.FieldType);
+                constructorMethod = ModuleDefinition.ImportReference(constructorMethod).MakeHostInstanceGeneric(field.FieldType);
 
                 // Load this for constructor call
                 il.Emit(OpCodes.Ldarg_0);
@@ -250,7 +250,7 @@ namespace Weavers
                                         // stack = [...]
                                         instructionsIL.Body.Instructions.Insert(i++, Instruction.Create(OpCodes.Ldarg_0));
                                         // stack = [..., this]
-                                        instructionsIL.Body.Instructions.Insert(i++, Instruction.Create(OpCodes.Ldfld, element.field));
+                                        instructionsIL.Body.Instructions.Insert(i++, Instruction.Create(OpCodes.Ldfld, ModuleDefinition.ImportReference(element.field)));
                                         // stack = [..., this.values]
                                         instructionsIL.Body.Instructions.Insert(i++, Instruction.Create(OpCodes.Callvirt, 
                                             ModuleDefinition.ImportReference(FindMethodInHierarchy(element.field.FieldType.Resolve(), m => m.Name == "get_Count"))));
@@ -326,11 +326,11 @@ namespace Weavers
                                             {
                                                 RemoveInstructionAndUpdateJumps(instructionsIL, i-- - 1);
                                                 RemoveInstructionAndUpdateJumps(instructionsIL, i-- - 1);
-                                                instructionsIL.Body.Instructions[i-1] = Instruction.Create(OpCodes.Call, property.GetMethod);
+                                                instructionsIL.Body.Instructions[i-1] = Instruction.Create(OpCodes.Call, ModuleDefinition.ImportReference(property.GetMethod));
                                             }
                                             else if (instructionsIL.Body.Instructions[i - 1].OpCode.ToString().ToLower().StartsWith("ldc"))
                                             {
-                                                instructionsIL.Body.Instructions[i - 1] = Instruction.Create(OpCodes.Call, property.GetMethod);
+                                                instructionsIL.Body.Instructions[i - 1] = Instruction.Create(OpCodes.Call, ModuleDefinition.ImportReference(property.GetMethod));
                                             }                                    
                                         }
                                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Mono.Cecil;
 using Weavers;
@@ -50,6 +51,9 @@ namespace Tests
 			var closed = next.GetGenericFieldReference(IntBoxBase, Module);
 			Assert.Equal("Tests.Box`1<System.Int32>", closed.FieldType.FullName);
 			Assert.Equal("Tests.Box`1<System.Int32>", closed.DeclaringType.FullName);
+
+			var boxes = Box.Fields.First(f => f.Name == "Boxes").GetGenericFieldReference(IntBoxBase, Module);
+			Assert.Equal("System.Collections.Generic.List`1<Tests.Box`1<System.Int32>>", boxes.FieldType.FullName);
 		}
 
 		[Fact]
@@ -68,6 +72,7 @@ namespace Tests
 			var activator = Assert.IsType<GenericInstanceMethod>(parameter);
 			Assert.Equal("CreateInstance", activator.Name);
 			Assert.Same(Box.GenericParameters[0], Assert.Single(activator.GenericArguments));
+			Assert.Same(Module, activator.Module);
 		}
 
 		[Fact]
@@ -129,6 +134,7 @@ namespace Tests
 	{
 		public T Item;
 		public Box<T> Next;
+		public List<Box<T>> Boxes;
 
 		public Box()
 		{

@@ -11,6 +11,9 @@ namespace Tests
 {
 	public class NodeWeaverTests
 	{
+		private static readonly Lazy<TestResult> Woven = new Lazy<TestResult>(
+			() => new NodeWeaver().ExecuteTestRun(typeof(CorrectNode).Assembly.Location, runPeVerify: false));
+
 		[Fact]
 		public void TheStartPrintsWhatTheWovenNodesComputed()
 		{
@@ -65,6 +68,11 @@ namespace Tests
 			node.Second.Count = 2;
 			node.Run(new ExecutionContext(100, 1, 10, 20));
 			Assert.Equal(71, node.Result.Value);
+
+			dynamic derived = Woven.Value.GetInstance(typeof(SecondSumNode).FullName);
+			derived.First.Count = 1;
+			derived.Second.Count = 2;
+			Assert.Equal(30, derived.SumSecond(new ExecutionContext(100, 1, 10, 20)));
 		}
 
 		[Fact]
@@ -73,12 +81,15 @@ namespace Tests
 			var node = new ScaleNode();
 			node.Run(new ExecutionContext());
 			Assert.Equal(4.5f, node.Result.Value);
+
+			dynamic derived = Woven.Value.GetInstance(typeof(HalfScaleNode).FullName);
+			Assert.Equal(0.75f, derived.Half(new ExecutionContext()));
 		}
 
 		[Fact]
 		public void FaultyNodesAreReportedAndTheOthersStillWoven()
 		{
-			var result = new NodeWeaver().ExecuteTestRun(typeof(CorrectNode).Assembly.Location, runPeVerify: false);
+			var result = Woven.Value;
 
 			Assert.Equal(2, result.Errors.Count);
 			Assert.Contains(result.Errors, e => e.Text.Contains("NotReadonlyNode") && e.Text.Contains("must be marked as readonly"));
@@ -115,5 +126,22 @@ namespace Tests
 	public class CorrectNode : Node
 	{
 		public readonly ValueOutput<int> Output;
+	}
+
+	/// <summary>Reads the property default of a base node in another assembly.</summary>
+	public class HalfScaleNode : ScaleNode
+	{
+		public float Half(ExecutionContext context) => Value.Evaluate(context) / 2;
+	}
+
+	/// <summary>Reads a list offset by the count of a list of a base node in another assembly.</summary>
+	public class SecondSumNode : ListSumNode
+	{
+		public int SumSecond(ExecutionContext context)
+		{
+			var sum = 0;
+			for (int i = 0; i < Second.Count; i++) sum += Second.ReadValue(i, context);
+			return sum;
+		}
 	}
 }
