@@ -168,15 +168,7 @@ namespace Weavers
 				var arg = fieldGIT.GenericArguments[i];
 
 				if (onTypeGIT != null) { // if the field-type is a generic-type and its argument outside of our control
-                    for (int ii = 0; ii < field.DeclaringType.GenericParameters.Count; ii++) {
-                        // Parameters are matched by position: the declaring type's parameter at
-                        // index ii maps to onType's argument at ii, e.g. List<Item<T>> on
-                        // Test<int> becomes List<Item<int>>.
-                        if (arg.FullName == field.DeclaringType.GenericParameters[ii].FullName)
-                            arg = onTypeGIT.GenericArguments[ii];
-                    }
-                    if (arg is GenericInstanceType) // nested, such as Item<T>
-                        arg = MapGenericArgument(arg, field.DeclaringType, onTypeGIT);
+                    arg = MapGenericArgument(arg, field.DeclaringType, onTypeGIT);
                 }
 
 				genericArgs[i] = arg;
@@ -187,7 +179,7 @@ namespace Weavers
 			return module.ImportReference(newField, onType);
 		}
 
-		/// <summary> Maps the declaring type's parameters at any depth, e.g. Item&lt;T> on Test&lt;int> becomes Item&lt;int>. </summary>
+		/// <summary> Maps the declaring type's parameters in an argument, at any depth of nested instances such as Item&lt;T>. </summary>
 		private static TypeReference MapGenericArgument(TypeReference arg, TypeDefinition declaringType, GenericInstanceType onType)
 		{
 			if (arg is GenericInstanceType argGIT)
@@ -198,9 +190,13 @@ namespace Weavers
 				return mapped;
 			}
 
-			for (int i = 0; i < declaringType.GenericParameters.Count; i++)
-				if (arg.FullName == declaringType.GenericParameters[i].FullName)
-					return onType.GenericArguments[i];
+			for (int ii = 0; ii < declaringType.GenericParameters.Count; ii++) {
+				// Parameters are matched by position: the declaring type's parameter at
+				// index ii maps to onType's argument at ii, e.g. List<Item<T>> on
+				// Test<int> becomes List<Item<int>>.
+				if (arg.FullName == declaringType.GenericParameters[ii].FullName)
+					arg = onType.GenericArguments[ii];
+			}
 			return arg;
 		}
 
