@@ -57,37 +57,37 @@ namespace Weavers
             WriteInfo($"Patching {type.Name}");
 
             List<FieldDefinition> fieldDefinitions = new List<FieldDefinition>();
-            List<ElementData> elementTypes = new List<ElementData>();
+            List<ElementData> elements = new List<ElementData>();
             GetAllFields(type, fieldDefinitions);
 
             foreach (var field in fieldDefinitions)
             {
                 var elementType = ClassifyElement(field);
                 if(elementType == ElementType.NONE) continue;
-                elementTypes.Add(new ElementData()
+                elements.Add(new ElementData()
                 {
                     field = field,
                     type = elementType
                 });
             }
 
-            if(elementTypes.Count == 0) return;
+            if(elements.Count == 0) return;
 
             int inputID = 0;
             int outputID = 0;
-            foreach(var fieldType in elementTypes)
+            foreach(var element in elements)
             {
-                if (fieldType.type == ElementType.Input)
+                if (element.type == ElementType.Input)
                 {
                     // Indices follow field order, base class fields first, so each class in a
                     // hierarchy numbers its elements after its parents' elements. Reordering
                     // fields renumbers every input or output after them.
-                    fieldType.index = inputID++;
+                    element.index = inputID++;
                 }
 
-                if (fieldType.type == ElementType.Output)
+                if (element.type == ElementType.Output)
                 {
-                    fieldType.index = outputID++;
+                    element.index = outputID++;
                 }
             }
 
@@ -101,7 +101,7 @@ namespace Weavers
             il.RemoveAt(il.Body.Instructions.Count - 1);
 
             int operationID = 0, operationListID = 0, globalRefID = 0, globalRefListID = 0;
-            foreach(var element in elementTypes)
+            foreach(var element in elements)
             {
                 var field = element.field;
                 // A base class constructor is assumed to create its own fields; creating them here
@@ -204,7 +204,7 @@ namespace Weavers
                                     // First() throws if the field is not a known element. That
                                     // exception is caught per node in WeaveNodes and reported as
                                     // an error.
-                                    var input = elementTypes.First(d => d.field.Name == field.Name);
+                                    var input = elements.First(d => d.field.Name == field.Name);
 
                                     instructionsIL.Replace(i - 2, Instruction.Create(OpCodes.Ldc_I4, input.index));
 
@@ -228,7 +228,7 @@ namespace Weavers
                                 else if (IsInputList(targetMethod))
                                 {
                                     // Calculate the array offset
-                                    var input = FindFieldForCall(instructionsIL, i, elementTypes);
+                                    var input = FindFieldForCall(instructionsIL, i, elements);
                                     // List inputs share one flat index space placed after every
                                     // single input. The offset starts at inputID, the count of
                                     // single inputs; for example, with 3 single inputs and earlier
@@ -239,9 +239,9 @@ namespace Weavers
                                     // before the target in field order, so the list is addressed
                                     // by its position within the flat index space. The loop stops
                                     // at the target list itself.
-                                    for (int listIndex = 0; listIndex < elementTypes.Count; ++listIndex)
+                                    for (int listIndex = 0; listIndex < elements.Count; ++listIndex)
                                     {
-                                        var element = elementTypes[listIndex];
+                                        var element = elements[listIndex];
                                         if (element.type != ElementType.InputList) continue;
                                         if(element.field.Name == input.field.Name) break;
 
@@ -276,7 +276,7 @@ namespace Weavers
                             // StringAppendNode.String -> this.String.Evaluate(default) -> this.ReadValue(this.String)
                             else if(IsDefaultValueReplacementMethod(targetMethod))
                             {
-                                var input = FindFieldForCall(instructionsIL, i, elementTypes);
+                                var input = FindFieldForCall(instructionsIL, i, elements);
                                 if (input != null)
                                 {
                                     var expectedType = targetMethod.GenericArguments[0];
@@ -415,7 +415,7 @@ namespace Weavers
         /// Scans backwards from the call to the nearest ldfld of a known element field. It returns
         /// null if none is found, which the default-value path checks but the list path does not.
         /// </summary>
-        private static ElementData FindFieldForCall(ILProcessor il, int callIndex, List<ElementData> elementTypes)
+        private static ElementData FindFieldForCall(ILProcessor il, int callIndex, List<ElementData> elements)
         {
             for (int i = callIndex - 1; i >= 0; --i)
             {
@@ -423,7 +423,7 @@ namespace Weavers
                 if (instruction.OpCode == OpCodes.Ldfld)
                 {
                     FieldReference field = (FieldReference)instruction.Operand;
-                    var input = elementTypes.FirstOrDefault(d => d.field.Name == field.Name);
+                    var input = elements.FirstOrDefault(d => d.field.Name == field.Name);
                     if(input != null)
                     {
                         return input;
