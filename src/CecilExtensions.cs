@@ -36,7 +36,7 @@ namespace Weavers
 
 		private static TypeReference ReplaceGenericParameter(TypeReference type, GenericParameter generic)
 		{
-			return type.IsGenericParameter ? (TypeReference)generic : type;
+			return type.IsGenericParameter ? generic : type;
 		}
 
 		/// <summary>
@@ -58,8 +58,8 @@ namespace Weavers
 			foreach (var parameter in self.Parameters)
 				reference.Parameters.Add(new ParameterDefinition(parameter.ParameterType));
 
-			foreach (var generic_parameter in self.GenericParameters)
-				reference.GenericParameters.Add(new GenericParameter(generic_parameter.Name, reference));
+			foreach (var genericParameter in self.GenericParameters)
+				reference.GenericParameters.Add(new GenericParameter(genericParameter.Name, reference));
 
 			return reference;
 		}
